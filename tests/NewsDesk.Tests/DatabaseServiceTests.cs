@@ -18,6 +18,32 @@ public class DatabaseServiceTests
     }
 
     [Fact]
+    public async Task Startup_LoadsSettings_CreatesDatabase_AndStartsSyncWhenEnabled()
+    {
+        using var home = new TempFolder().Use();
+        using var syncFolder = new TempFolder();
+        var first = new SettingsManager();
+        await first.LoadSettingsAsync();
+        first.CurrentSettings.EnableCloudSync = true;
+        first.CurrentSettings.CloudSyncFolder = syncFolder.Path;
+        await first.SaveSettingsAsync();
+
+        // As MainWindow.StartupAsync does it.
+        var settings = new SettingsManager();
+        await settings.LoadSettingsAsync();
+        var db = new DatabaseService();
+        await db.InitializeDatabaseAsync();
+        if (settings.CurrentSettings.EnableCloudSync && !string.IsNullOrWhiteSpace(settings.CurrentSettings.CloudSyncFolder))
+            await db.InitializeSyncAsync(settings.CurrentSettings.CloudSyncFolder, settings.CurrentSettings.DeviceId);
+
+        Assert.True(File.Exists(Path.Combine(home.Path, "ZenraRio", "NewsDesk", "NewsDesk.db")));
+        await db.AddCategoryAsync(new Category { Name = "News" });
+        var file = Assert.Single(Directory.GetFiles(syncFolder.Path, "*.json"));
+        Assert.Contains(first.CurrentSettings.DeviceId, await File.ReadAllTextAsync(file));
+        db.StopSync();
+    }
+
+    [Fact]
     public async Task Categories_CreateRenameAndDeleteWithItsFeedsAndArticles()
     {
         using var home = new TempFolder();
