@@ -24,9 +24,10 @@ namespace NewsDesk.Core
         /// </summary>
         public string CategoryName { get; set; } = string.Empty;
         /// <summary>
-        /// Read by the tree to draw the warning icon of a feed that failed to load.
+        /// True while the last refresh of this feed failed; RssEngine keeps that mark by feed id, so
+        /// it holds for Feed objects loaded afresh from the database.
         /// </summary>
-        public bool HasError { get; set; }
+        public bool HasError => RssEngine.FailedFeedIds.ContainsKey(Id);
     }
 
     public class NewsArticle
