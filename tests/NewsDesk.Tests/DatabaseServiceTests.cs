@@ -17,6 +17,16 @@ public class DatabaseServiceTests
         return db;
     }
 
+    /// <summary>
+    /// Stops sync and waits out the watcher callbacks still in flight (they wait half a second
+    /// before reading), so none of them runs after the test has deleted its database.
+    /// </summary>
+    private static async Task StopSyncAsync(params DatabaseService[] devices)
+    {
+        foreach (var db in devices) db.StopSync();
+        await Task.Delay(1500);
+    }
+
     [Fact]
     public async Task Startup_LoadsSettings_CreatesDatabase_AndStartsSyncWhenEnabled()
     {
@@ -40,7 +50,7 @@ public class DatabaseServiceTests
         await db.AddCategoryAsync(new Category { Name = "News" });
         var file = Assert.Single(Directory.GetFiles(syncFolder.Path, "*.json"));
         Assert.Contains(first.CurrentSettings.DeviceId, await File.ReadAllTextAsync(file));
-        db.StopSync();
+        await StopSyncAsync(db);
     }
 
     [Fact]
@@ -199,10 +209,8 @@ public class DatabaseServiceTests
         Assert.Empty(await a2.GetCategoriesAsync());
 
         // Turned off, B writes nothing more.
-        b.StopSync();
+        await StopSyncAsync(b, a, a2);
         await b.AddCategoryAsync(new Category { Name = "Local" });
-        a.StopSync();
-        a2.StopSync();
         Assert.Equal(6, Directory.GetFiles(shared.Path, "*.json").Length);
     }
 }
