@@ -29,6 +29,13 @@ public sealed class TempFolder : IDisposable
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
 
+    /// <summary>
+    /// On a two-core machine the thread pool stalled now and then for over half a second, so a
+    /// device's queued file write ran after the other device's watcher had read the file empty.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void WidenThreadPool() => ThreadPool.SetMinThreads(16, 16);
+
     public static async Task WaitUntilAsync(Func<Task<bool>> condition)
     {
         for (int i = 0; i < 100 && !await condition(); i++) await Task.Delay(100);
