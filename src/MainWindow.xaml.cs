@@ -97,8 +97,10 @@ public sealed partial class MainWindow : Window
         if (_settings.CurrentSettings.EnableCloudSync && !string.IsNullOrWhiteSpace(_settings.CurrentSettings.CloudSyncFolder))
         {
             await _db.InitializeSyncAsync(_settings.CurrentSettings.CloudSyncFolder, _settings.CurrentSettings.DeviceId);
-            _db.OnExternalDataReceived += () => { DispatcherQueue.TryEnqueue(async () => { await RefreshTreeAsync(); await UpdateTrayIconBadgeAsync(); if (CategoriesTree.SelectedNode != null && _nodeMap.TryGetValue(CategoriesTree.SelectedNode, out var obj) && obj is Feed f) { Articles.Clear(); foreach (var a in await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours)) { Articles.Add(a); } } }); };
         }
+        // Registered whether or not sync is on yet, so files that arrive after sync is turned on in
+        // the settings refresh the window too.
+        _db.OnExternalDataReceived += () => { DispatcherQueue.TryEnqueue(async () => { await RefreshTreeAsync(); await UpdateTrayIconBadgeAsync(); if (CategoriesTree.SelectedNode != null && _nodeMap.TryGetValue(CategoriesTree.SelectedNode, out var obj) && obj is Feed f) { Articles.Clear(); foreach (var a in await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours)) { Articles.Add(a); } } }); };
 
         // Trigger preload of AdBlock lists asynchronously in the background
         _ = Task.Run(() => AdBlockService.Instance.LoadListsAsync(_settings.CurrentSettings.AdBlockUrls));
