@@ -1,3 +1,4 @@
+using System.Text.Json;
 using NewsDesk.Core;
 
 namespace NewsDesk.Tests;
@@ -181,7 +182,9 @@ public class DatabaseServiceTests
         await a.AddFeedAsync(feed);
         await a.SaveArticlesAsync(new() { Article("a1", feed.Id, Hours(1)), Article("a2", feed.Id, Hours(1)) });
         await a.MarkArticleAsReadAsync("a1");
-        Assert.Equal(4, Directory.GetFiles(shared.Path, "*.json").Length);
+        // One file per change, whose names sort in the order the changes were made.
+        var ops = Directory.GetFiles(shared.Path, "*.json").Order().Select(f => JsonSerializer.Deserialize<SyncOperation>(File.ReadAllText(f))!.OperationType);
+        Assert.Equal(new[] { "INSERT", "INSERT", "INSERT_BATCH", "MARK_READ" }, ops);
 
         // Device B applies what was there at its start.
         var b = await OpenAsync(homeB);
