@@ -38,7 +38,7 @@ namespace NewsDesk.Core
                 if (root?.Name == "rss")
                 {
                     articles = root.Elements("channel").Elements("item").Select(i => NewArticle(feed, fetchTime,
-                        key: (string?)i.Element("guid") ?? (string?)i.Element("link"),
+                        key: (string?)i.Element("guid"),
                         title: (string?)i.Element("title"),
                         link: (string?)i.Element("link"),
                         content: Html(i.Element(ContentNs + "encoded") ?? i.Element("description")),
@@ -51,7 +51,7 @@ namespace NewsDesk.Core
                         var links = e.Elements(Atom + "link").ToList();
                         var link = links.FirstOrDefault(l => ((string?)l.Attribute("rel") ?? "alternate") == "alternate") ?? links.FirstOrDefault();
                         return NewArticle(feed, fetchTime,
-                            key: (string?)e.Element(Atom + "id") ?? (string?)link?.Attribute("href"),
+                            key: (string?)e.Element(Atom + "id"),
                             title: (string?)e.Element(Atom + "title"),
                             link: (string?)link?.Attribute("href"),
                             content: Html(e.Element(Atom + "content") ?? e.Element(Atom + "summary")),
@@ -73,6 +73,9 @@ namespace NewsDesk.Core
             }
         }
 
+        /// <summary>
+        /// key is the item's guid (RSS) or id (Atom); without one the link stands in for it.
+        /// </summary>
         private static NewsArticle NewArticle(Feed feed, string fetchTime, string? key, string? title, string? link, string content, string? date)
         {
             link = link?.Trim() ?? "";
