@@ -26,6 +26,7 @@ public sealed partial class MainWindow : Window
     private readonly DatabaseService _db = new();
     private readonly SettingsManager _settings = new();
     private readonly DispatcherTimer _timer = new();   
+    private Feed? _invokedFeed;
     private bool _isRefreshing = false;
     public ObservableCollection<NewsArticle> Articles { get; set; } = new();
     public ObservableCollection<Category> Categories { get; set; } = new();
@@ -76,6 +77,7 @@ public sealed partial class MainWindow : Window
         }
 
         ArticlesList.ItemsSource = Articles;
+        _timer.Tick += (s, e) => RefreshAllFeedsAsync();
         AdBlockUrlsListView.ItemsSource = AdBlockUrlsList;
         AdBlockWhitelistListView.ItemsSource = AdBlockWhitelistList;
 
@@ -269,7 +271,6 @@ public sealed partial class MainWindow : Window
     {
         _timer.Stop();
         _timer.Interval = TimeSpan.FromMinutes(_settings.CurrentSettings.RefreshIntervalMinutes);
-        _timer.Tick += (s, e) => RefreshAllFeedsAsync();
         _timer.Start();
     }
 
@@ -739,7 +740,7 @@ public sealed partial class MainWindow : Window
     public async void OnSaveSettingsClicked(object sender, RoutedEventArgs e)
     {
         var s = _settings.CurrentSettings;
-        if (int.TryParse(UpdateIntervalBox.Text, out int lv)) s.RefreshIntervalMinutes = lv;
+        if (int.TryParse(UpdateIntervalBox.Text, out int lv) && lv > 0) s.RefreshIntervalMinutes = lv;
         if (int.TryParse(RetentionHoursBox.Text, out int rh)) s.RetentionHours = rh;
         s.LoadFullArticleDirectly = LoadFullArticleToggle.IsOn;
         s.MinimizeToTrayOnClose = MinimizeToTrayToggle.IsOn;
@@ -813,13 +814,17 @@ public sealed partial class MainWindow : Window
     {
         if (args.InvokedItem is TreeViewNode node && _nodeMap.TryGetValue(node, out var obj))
         {
-            if (obj is Feed f) { Articles.Clear(); LoadArticles(f); }
+            if (obj is Feed f) { _invokedFeed = f; Articles.Clear(); LoadArticles(f); }
         }
     }
 
     private async Task LoadArticles(Feed f)
     {
         var fresh = await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours);
+        // A load overtaken by a later click shows nothing; the list is cleared again right before
+        // it is filled, so two loads never add to it both.
+        if (_invokedFeed != f) return;
+        Articles.Clear();
         foreach (var a in fresh) Articles.Add(a);
     }
 
