@@ -137,6 +137,10 @@ namespace NewsDesk.Core
                 await ProcessSingleSyncFileAsync(e.FullPath);
             };
 
+            // Files written while the first scan ran, before the watcher existed, are picked up by
+            // a second scan; SyncHistory skips the ones already applied.
+            await ProcessPendingSyncFilesAsync();
+
             // Runs on the thread pool without being awaited, so start-up does not wait for the
             // sweep and the caller never sees its errors.
             _ = Task.Run(() => CleanupOldSyncFiles());
