@@ -15,8 +15,6 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.Storage;
 using WinRT.Interop;
-using DrawingPoint = System.Drawing.Point;
-using WindowEventArgs = Microsoft.UI.Xaml.WindowEventArgs;
 #pragma warning disable CS0108
 namespace NewsDesk;
 public sealed partial class MainWindow : Window
@@ -526,8 +524,8 @@ public sealed partial class MainWindow : Window
     {
         if (CategoriesTree.SelectedNode != null && _nodeMap.TryGetValue(CategoriesTree.SelectedNode, out var obj) && obj is Feed f)
         {
-            var feeds = await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours);
-            foreach (var art in feeds.Where(x => !x.IsRead)) await _db.MarkArticleAsReadAsync(art.Id);
+            var feedArticles = await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours);
+            foreach (var art in feedArticles.Where(x => !x.IsRead)) await _db.MarkArticleAsReadAsync(art.Id);
             await UpdateBadgesAsync();
             Articles.Clear();
             foreach (var a in await _db.GetArticlesForFeedAsync(f.Id, _settings.CurrentSettings.RetentionHours)) Articles.Add(a);
@@ -740,7 +738,7 @@ public sealed partial class MainWindow : Window
     public async void OnSaveSettingsClicked(object sender, RoutedEventArgs e)
     {
         var s = _settings.CurrentSettings;
-        if (int.TryParse(UpdateIntervalBox.Text, out int lv) && lv > 0) s.RefreshIntervalMinutes = lv;
+        if (int.TryParse(UpdateIntervalBox.Text, out int interval) && interval > 0) s.RefreshIntervalMinutes = interval;
         if (int.TryParse(RetentionHoursBox.Text, out int rh)) s.RetentionHours = rh;
         s.LoadFullArticleDirectly = LoadFullArticleToggle.IsOn;
         s.MinimizeToTrayOnClose = MinimizeToTrayToggle.IsOn;
