@@ -574,9 +574,9 @@ namespace NewsDesk.Core
             // The cutoff is compared as text, so it filters correctly only while PublishDate is
             // stored in the same yyyy-MM-dd HH:mm:ss layout; the newest-first ordering relies on
             // the same text order.
-            string retention = DateTime.Now.AddHours(-retentionHours).ToString("yyyy-MM-dd HH:mm:ss");
+            string cutoff = DateTime.Now.AddHours(-retentionHours).ToString("yyyy-MM-dd HH:mm:ss");
             var cmd = new SqliteCommand("SELECT Id, FeedId, Title, FeedName, PublishDate, Link, Content, IsRead FROM Articles WHERE FeedId = @fid AND (IsRead = 0 OR PublishDate >= @cutoff) ORDER BY PublishDate DESC", conn);
-            cmd.Parameters.AddWithValue("@fid", feedId); cmd.Parameters.AddWithValue("@cutoff", retention);
+            cmd.Parameters.AddWithValue("@fid", feedId); cmd.Parameters.AddWithValue("@cutoff", cutoff);
             using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync()) list.Add(new NewsArticle { Id = reader.GetString(0), FeedId = reader.GetString(1), Title = reader.GetString(2), FeedName = reader.GetString(3), PublishDate = reader.GetString(4), Link = reader.GetString(5), Content = reader.GetString(6), IsRead = reader.GetInt32(7) == 1 });
             return list;
